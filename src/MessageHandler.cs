@@ -85,16 +85,16 @@ namespace TcpConnectWrap
         }
         public async Task SerializeAndWrite<T>(Stream stream, T item)
         {
-            var seriazator = new XmlSerializer(typeof(T));
+            var serializer = new XmlSerializer(typeof(T));
             var xns = new XmlSerializerNamespaces();
             xns.Add("", "");
             var memStream = new MemoryStream();
-            seriazator.Serialize(memStream, item, xns);
+            serializer.Serialize(memStream, item, xns);
 
-            var serialazedData = memStream.ToArray();
-            var buffer = new byte[serialazedData.Length + 5];
+            var serializedData = memStream.ToArray();
+            var buffer = new byte[serializedData.Length + 5];
             buffer[0] = (byte)typeof(T).GetCustomAttribute<MessageAttribute>().Type;
-            int intValue = serialazedData.Length;
+            int intValue = serializedData.Length;
             byte[] intBytes = BitConverter.GetBytes(intValue);
             for (var i = 1; i != sizeof(int) + 1; i++)
             {
@@ -102,24 +102,24 @@ namespace TcpConnectWrap
             }
             for (var i = 1 + sizeof(int); i != buffer.Length; i++)
             {
-                buffer[i] = serialazedData[i - 1 - sizeof(int)];
+                buffer[i] = serializedData[i - 1 - sizeof(int)];
             }
 
             await stream.WriteAsync(buffer, 0, buffer.Length);
         }
         public async Task<string> SerializeAndSignAndWrite<T>(Stream stream, T item, RSACryptoServiceProvider rsa)
         {
-            var seriazator = new XmlSerializer(typeof(T));
+            var serializer = new XmlSerializer(typeof(T));
             var xns = new XmlSerializerNamespaces();
             xns.Add("", "");
             var memStream = new MemoryStream();
-            seriazator.Serialize(memStream, item, xns);
+            serializer.Serialize(memStream, item, xns);
 
-            var serialazedData = memStream.ToArray();
-            var signature = Convert.ToBase64String(rsa.SignData(serialazedData, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
-            var buffer = new byte[serialazedData.Length + 5];
+            var serializedData = memStream.ToArray();
+            var signature = Convert.ToBase64String(rsa.SignData(serializedData, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            var buffer = new byte[serializedData.Length + 5];
             buffer[0] = (byte)typeof(T).GetCustomAttribute<MessageAttribute>().Type;
-            int intValue = serialazedData.Length;
+            int intValue = serializedData.Length;
             byte[] intBytes = BitConverter.GetBytes(intValue);
             for (var i = 1; i != sizeof(int) + 1; i++)
             {
@@ -127,7 +127,7 @@ namespace TcpConnectWrap
             }
             for (var i = 1 + sizeof(int); i != buffer.Length; i++)
             {
-                buffer[i] = serialazedData[i - 1 - sizeof(int)];
+                buffer[i] = serializedData[i - 1 - sizeof(int)];
             }
 
             await stream.WriteAsync(buffer, 0, buffer.Length);
