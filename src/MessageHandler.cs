@@ -65,7 +65,7 @@ namespace TcpConnectWrap
                 return MessageType.Unknown;
             }
 
-            return (MessageType)Enum.ToObject(typeof(MessageType), type);
+            return (MessageType)type;
         }
         public async Task<int> CheckLength(Stream stream)
         {
@@ -94,8 +94,7 @@ namespace TcpConnectWrap
             var serializedData = memStream.ToArray();
             var buffer = new byte[serializedData.Length + 5];
             buffer[0] = (byte)typeof(T).GetCustomAttribute<MessageAttribute>().Type;
-            int intValue = serializedData.Length;
-            byte[] intBytes = BitConverter.GetBytes(intValue);
+            byte[] intBytes = BitConverter.GetBytes(serializedData.Length);
             for (var i = 1; i != sizeof(int) + 1; i++)
             {
                 buffer[i] = intBytes[i - 1];
@@ -119,8 +118,7 @@ namespace TcpConnectWrap
             var signature = Convert.ToBase64String(rsa.SignData(serializedData, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
             var buffer = new byte[serializedData.Length + 5];
             buffer[0] = (byte)typeof(T).GetCustomAttribute<MessageAttribute>().Type;
-            int intValue = serializedData.Length;
-            byte[] intBytes = BitConverter.GetBytes(intValue);
+            byte[] intBytes = BitConverter.GetBytes(serializedData.Length);
             for (var i = 1; i != sizeof(int) + 1; i++)
             {
                 buffer[i] = intBytes[i - 1];
@@ -158,8 +156,7 @@ namespace TcpConnectWrap
             {
                 var ser = new XmlSerializer(typeof(T));
                 var stringItem = Encoding.UTF8.GetString(messageBuf);
-                var result = (T)ser.Deserialize(new StringReader(stringItem));
-                return result;
+                return (T)ser.Deserialize(new StringReader(stringItem));
             }
             catch (Exception)
             {
@@ -197,8 +194,7 @@ namespace TcpConnectWrap
                 {
                     var ser = new XmlSerializer(typeof(T));
                     var stringItem = Encoding.UTF8.GetString(data);
-                    var result = (T)ser.Deserialize(new StringReader(stringItem));
-                    return result;
+                    return (T)ser.Deserialize(new StringReader(stringItem));
                 }
                 catch (Exception)
                 {
@@ -212,24 +208,21 @@ namespace TcpConnectWrap
         {
             return await Task.Run(() =>
             {
-                var rValue = rsa.VerifyData(Convert.FromBase64String(data), HashAlgorithm.Create("SHA1"), Convert.FromBase64String(signature));
-                return rValue;
+                return rsa.VerifyData(Convert.FromBase64String(data), HashAlgorithm.Create("SHA1"), Convert.FromBase64String(signature));
             });
         }
         public async Task<bool> VerifySign(byte[] data, byte[] signature, RSACryptoServiceProvider rsa)
         {
             return await Task.Run(() =>
             {
-                var rValue = rsa.VerifyData(data, HashAlgorithm.Create("SHA1"), signature);
-                return rValue;
+                return rsa.VerifyData(data, HashAlgorithm.Create("SHA1"), signature);
             });
         }
         public async Task<bool> VerifySign(byte[] data, string signature, RSACryptoServiceProvider rsa)
         {
             return await Task.Run(() =>
             {
-                var rValue = rsa.VerifyData(data, HashAlgorithm.Create("SHA1"), Convert.FromBase64String(signature));
-                return rValue;
+                return rsa.VerifyData(data, HashAlgorithm.Create("SHA1"), Convert.FromBase64String(signature));
             });
         }
 
