@@ -70,8 +70,8 @@ namespace TcpConnectWrap
         public async Task<int> CheckLength(Stream stream)
         {
             // Get message length 
-            byte[] lengthBuf = new byte[4];
-            if (await ReadFull(stream, lengthBuf, 4) != 4)
+            byte[] lengthBuf = new byte[sizeof(int)];
+            if (await ReadFull(stream, lengthBuf, sizeof(int)) != sizeof(int))
             {
                 return -1;
             }
@@ -92,7 +92,7 @@ namespace TcpConnectWrap
             serializer.Serialize(memStream, item, xns);
 
             var serializedData = memStream.ToArray();
-            var buffer = new byte[serializedData.Length + 5];
+            var buffer = new byte[serializedData.Length + 1 + sizeof(int)];
             buffer[0] = (byte)typeof(T).GetCustomAttribute<MessageAttribute>().Type;
             byte[] intBytes = BitConverter.GetBytes(serializedData.Length);
             for (var i = 1; i != sizeof(int) + 1; i++)
@@ -116,7 +116,7 @@ namespace TcpConnectWrap
 
             var serializedData = memStream.ToArray();
             var signature = Convert.ToBase64String(rsa.SignData(serializedData, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
-            var buffer = new byte[serializedData.Length + 5];
+            var buffer = new byte[serializedData.Length + 1 + sizeof(int)];
             buffer[0] = (byte)typeof(T).GetCustomAttribute<MessageAttribute>().Type;
             byte[] intBytes = BitConverter.GetBytes(serializedData.Length);
             for (var i = 1; i != sizeof(int) + 1; i++)
